@@ -148,7 +148,7 @@ public sealed class ScriptEngine
         {
             if (pStreamReader != null)
             {
-                ((IDisposable)pStreamReader).Dispose();
+                pStreamReader.Dispose();
             }
         }
     }
